@@ -755,7 +755,7 @@ namespace Carbon.Templating
             {
                 // This is truthiness-based rather than null-based: a left side of false, 0 or ""
                 // also falls through to the right.
-                case TokenKind.Coalesce:
+                case TokenKind.QuestionQuestionToken:
                     var left = EvaluateExpression(exp.Left);
 
                     if (Truthy.Check(left))
@@ -763,60 +763,60 @@ namespace Carbon.Templating
 
                     return EvaluateExpression(exp.Right);
 
-                case TokenKind.Add:
+                case TokenKind.OperatorPlus:
                     return new Number(EvaluateExpression(exp.Left)) + new Number(EvaluateExpression(exp.Right));
 
-                case TokenKind.Multiply:
+                case TokenKind.OperatorMultiply:
                     return new Number(EvaluateExpression(exp.Left)) * new Number(EvaluateExpression(exp.Right));
 
-                case TokenKind.Subtract:
+                case TokenKind.OperatorMinus:
                     return new Number(EvaluateExpression(exp.Left)) - new Number(EvaluateExpression(exp.Right));
 
-                case TokenKind.Divide:
+                case TokenKind.OperatorDivide:
                     return new Number(EvaluateExpression(exp.Left)) / new Number(EvaluateExpression(exp.Right));
 
-                case TokenKind.Modulo:
+                case TokenKind.OperatorModulus:
                     return new Number(EvaluateExpression(exp.Left)) % new Number(EvaluateExpression(exp.Right));
 
                 // And and Or short-circuit, and they always return a bool, never one of their
                 // operands.
-                case TokenKind.And:
+                case TokenKind.OperatorAnd:
                     if (Truthy.Check(EvaluateExpression(exp.Left)) == false)
                         return false;
 
                     return Truthy.Check(EvaluateExpression(exp.Right));
 
-                case TokenKind.Or:
+                case TokenKind.OperatorOr:
                     if (Truthy.Check(EvaluateExpression(exp.Left)))
                         return true;
 
                     return Truthy.Check(EvaluateExpression(exp.Right));
 
-                case TokenKind.OpEqual:
+                case TokenKind.OperatorEquals:
                     return EvalBinaryAreEqualExpression(exp);
 
-                case TokenKind.NotEqual:
+                case TokenKind.OperatorNotEquals:
                     return !EvalBinaryAreEqualExpression(exp);
 
-                case TokenKind.Gt:
+                case TokenKind.OperatorGreaterThan:
                     var (num1, num2) = (new Number(EvaluateExpression(exp.Left)),
                                         new Number(EvaluateExpression(exp.Right)));
 
                     return num1.Value > num2.Value;
 
-                case TokenKind.Gte:
+                case TokenKind.OperatorGreaterThanOrEquals:
                     (num1, num2) = (new Number(EvaluateExpression(exp.Left)),
                                     new Number(EvaluateExpression(exp.Right)));
 
                     return num1.Value >= num2.Value;
 
-                case TokenKind.Lt:
+                case TokenKind.OperatorLessThan:
                     (num1, num2) = (new Number(EvaluateExpression(exp.Left)),
                                     new Number(EvaluateExpression(exp.Right)));
 
                     return num1.Value < num2.Value;
 
-                case TokenKind.Lte:
+                case TokenKind.OperatorLessThanOrEquals:
                     (num1, num2) = (new Number(EvaluateExpression(exp.Left)),
                                     new Number(EvaluateExpression(exp.Right)));
 
@@ -862,7 +862,7 @@ namespace Carbon.Templating
 
         private bool EvalUnaryExpression(UnaryExpression exp)
         {
-            if (exp.Operator.Kind == TokenKind.Not)
+            if (exp.Operator.Kind == TokenKind.OperatorNot)
             {
                 return !Truthy.Check(EvaluateExpression(exp.Operand));
             }

@@ -74,10 +74,9 @@ namespace Carbon.Templating
 
 			foreach (var format in formats)
 			{
-				// The leading slash is trimmed so paths stay relative to the file system root; for
-				// name "page" and working directory "docs/", "/{1}/{0}.tpl" becomes
-				// "docs/page.tpl".
-				var path = string.Format(format.TrimStart('/'), name, workingDirectory);
+				// Paths are absolute in the file system and UPath drops doubled slashes: for name
+				// "page" and working directory "docs/", "/{1}/{0}.tpl" becomes "/docs/page.tpl".
+				var path = ((UPath)string.Format(format, name, workingDirectory)).FullName;
 
 				var file = fileProvider.TryGetFileSystemEntry(path);
 
@@ -105,8 +104,8 @@ namespace Carbon.Templating
 				}
 			}
 
-			// The reported locations use the untrimmed formats, so they may start with "/"
-			// although the lookup trimmed it.
+			// The reported locations are formatted as looked up, before UPath drops doubled
+			// slashes.
 			return new ViewEngineResult(GetSearchLocations(formats, name, workingDirectory));
 		}
 

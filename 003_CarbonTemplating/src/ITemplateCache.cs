@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Carbon.Templating
+{
+    public interface ITemplateCache
+    {
+        Template GetOrAdd(FileInfo file);
+    }
+}
