@@ -12,11 +12,11 @@ namespace Almeto.Transporter
         /// Lists every file under the root with its hash and size; hidden paths are left out unless
         /// skipHidden is false.
         /// </summary>
-        public static IReadOnlyList<ObjectInfo> List(IFileSystem fileSystem, bool skipHidden = true)
+        public static IReadOnlyList<ObjectInfo> List(this IFileSystem fileSystem, bool skipHidden = true, bool recurse = true)
         {
             var entries = new List<ObjectInfo>();
 
-            foreach (var file in fileSystem.EnumerateFileEntries(UPath.Root, "*", SearchOption.AllDirectories))
+            foreach (var file in fileSystem.EnumerateFileEntries(UPath.Root, "*", recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
             {
                 if (skipHidden && FileHelper.IsHidden(file.FullName))
                     continue;

@@ -223,7 +223,7 @@ namespace Almeto.Transporter
             return new StageChangesResult(objects, invaliPaths);
         }
 
-        private RepositoryStatus _status;
+        private LibGit2Sharp.RepositoryStatus _status;
 
         private List<RepositoryObject> _changes;
         

@@ -27,7 +27,7 @@ namespace Almeto.Transporter.Models
             {
                 http.DefaultRequestHeaders.Add("User-Agent", userAgent);
                          
-                using (var response = await http.PostAsync("https://cloud.example/clients", new StringContent(string.Empty)))
+                using (var response = await http.PostAsync((System.Environment.GetEnvironmentVariable("ALMETO_CLOUD")?.TrimEnd('/') ?? "https://cloud.example") + "/clients", new StringContent(string.Empty)))
                 {
                     var result = await response.Content.ReadAsStringAsync();
 
