@@ -1,4 +1,5 @@
 using Almeto.Transporter.Services;
+using AppKit;
 using ObjCRuntime;
 using CoreGraphics;
 using System;
