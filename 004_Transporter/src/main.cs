@@ -21,6 +21,8 @@ namespace Transporter
 
     static void Main (string[] args)
     {
+      ServiceContainer.Default.Register<ILogger> (new MultiLogger (new ConsoleLogger (), new RollingFileLogger (new System.IO.DirectoryInfo (System.IO.Path.Combine (App.Folder, "logs")), "P1D")));
+      ServiceContainer.Default.Register (new UI (System.IO.Path.Combine (App.Folder, "ui")));
       NSApplication.Init ();
       NSApplication.Main (args);
     }

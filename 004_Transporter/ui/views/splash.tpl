@@ -1,0 +1,2 @@
+<h1>Transporter</h1>
+<p>Starting, since {started}.</p>
