@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Transporter.Tests
@@ -104,24 +104,28 @@ namespace Transporter.Tests
         [Fact]
         public void ChangesPushPullAndForcePull()
         {
+            // Pull and force pull each write to their own repository, so that neither waits on the
+            // watcher's upload of what the other wrote.
             using var run = WithRepository(503, out var folder);
+            run.Call("addRepository", ("id", "504"), ("name", "other"), ("path", "other"), ("branch", "master"));
+            run.WaitForPage("<b>other</b> (504)");
             TestCloud.Seed("503@master", "remote.txt", "from the cloud");
+            TestCloud.Seed("504@master", "docs/package.txt", "from the package");
 
             run.Call("changes", ("repositoryId", "503"));
             Assert.Contains("\"Key\":\"remote.txt\"", run.WaitForScript("\"method\":\"changes\""));
 
             run.Call("pull", ("repositoryId", "503"));
-            run.WaitForScript("\"method\":\"pull\"");
+            run.WaitForScript("\"method\":\"pull\",\"repositoryId\":503,\"result\":true");
             Assert.Equal("from the cloud", File.ReadAllText(Path.Combine(folder, "remote.txt")));
 
-            File.WriteAllText(TestCloud.Bucket("503@master", "remote.txt"), "changed in the cloud");
-            run.Call("forcePull", ("repositoryId", "503"));
-            run.WaitForScript("\"method\":\"forcePull\"");
-            Assert.Equal("changed in the cloud", File.ReadAllText(Path.Combine(folder, "remote.txt")));
+            run.Call("forcePull", ("repositoryId", "504"));
+            run.WaitForScript("\"method\":\"forcePull\",\"repositoryId\":504,\"result\":true");
+            Assert.Equal("from the package", File.ReadAllText(Path.Combine(folder, "..", "other", "docs", "package.txt")));
 
             File.WriteAllText(Path.Combine(folder, "local.txt"), "made here");
             run.Call("push", ("repositoryId", "503"));
-            run.WaitForScript("\"method\":\"push\"");
+            run.WaitForScript("\"method\":\"push\",\"repositoryId\":503,\"result\":true");
             Assert.Equal("made here", File.ReadAllText(TestCloud.Bucket("503@master", "local.txt")));
         }
 
@@ -158,16 +162,16 @@ namespace Transporter.Tests
         }
 
         [Fact]
-        public void TheWebServerServesAUiFileWithItsMimeType()
+        public async Task TheWebServerServesAUiFileWithItsMimeType()
         {
             using var run = new ProgramRun();
             run.WaitForPage("<h1>Sign in</h1>");
 
             using var http = new HttpClient();
-            using var response = http.GetAsync("http://localhost:11235/app.css").Result;
+            using var response = await http.GetAsync("http://localhost:11235/app.css");
 
             Assert.Equal("text/css", response.Content.Headers.ContentType.MediaType);
-            Assert.StartsWith("body {", response.Content.ReadAsStringAsync().Result);
+            Assert.StartsWith("body {", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
