@@ -186,6 +186,8 @@ namespace Stubs
 
             var file = ObjectPath(bucket, key);
 
+            // One storage request at a time, so a list never reads an object while it is written.
+            lock (gate)
             switch (request.HttpMethod)
             {
                 case "GET" when key == "":
@@ -222,6 +224,7 @@ namespace Stubs
             var folder = ObjectPath(bucket, "");
             var stream = new MemoryStream();
 
+            lock (gate)
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
                 foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
