@@ -12,7 +12,6 @@ using Almeto.Transporter.Services;
 using Carbon.Data.Sequences;
 using Carbon.Json;
 using Carbon.Logging;
-using Zio;
 using Zio.FileSystems;
 
 namespace Transporter
@@ -180,6 +179,15 @@ namespace Transporter
 
     private void Connect()
     {
+      // Signing in again replaces the upload loop and the watchers that feed it.
+      lock (watchers)
+      {
+        processor?.Stop();
+        foreach (var watcher in watchers.Values)
+          watcher.Dispose();
+        watchers.Clear();
+        running = false;
+      }
       client = new TransporterClient(Host, Uid.Parse(settings.ClientId), new RefreshToken(settings.RefreshToken), UserAgent);
       sync = new SynchronizationService(client.Storage);
       processor = new FileChangeProcessor(client.Storage, log) {
