@@ -308,8 +308,8 @@ namespace Almeto.Transporter
         }
 
         /// <summary>
-        /// Finds the cloud branch matching the local head name; when Native is missing or the
-        /// lookup throws, falls back to the first known branch.
+        /// Finds the cloud branch matching the local head name; when Native is missing, no branch
+        /// matches or the lookup throws, falls back to the first known branch.
         /// </summary>
         public IBranch Head
         {
@@ -319,7 +319,8 @@ namespace Almeto.Transporter
                 {
                     try
                     {
-                        return Branches.FirstOrDefault(b => b.Name == Native.Head.FriendlyName);
+                        return Branches.FirstOrDefault(b => b.Name == Native.Head.FriendlyName)
+                            ?? info.Branches.FirstOrDefault();
                     }
                     catch
                     {

@@ -107,8 +107,8 @@ namespace Carbon.Templating
 
             // value must be enumerable
 
-            var value = args[0].Value as IEnumerable<object>;
-            // A first argument that is not IEnumerable<object> becomes null, and Take then throws.
+            var value = (args[0].Value as IEnumerable)?.Cast<object>();
+            // A first argument that is not enumerable becomes null, and Take then throws.
             var count = Convert.ToInt32(args[1].Value);
 
             return value.Take(count);
@@ -120,7 +120,7 @@ namespace Carbon.Templating
 
             // value must be enumerable
 
-            var value = args[0].Value as IEnumerable<object>;
+            var value = (args[0].Value as IEnumerable)?.Cast<object>();
             var count = Convert.ToInt32(args[1].Value);
 
             return value.Skip(count);

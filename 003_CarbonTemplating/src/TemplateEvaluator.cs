@@ -711,8 +711,11 @@ namespace Carbon.Templating
 
             if (arrayObj is Array arr)
             {
-                // Only a boxed int is accepted; a long or double index is rejected even when it
-                // holds a whole value.
+                // A boxed int, or a whole Number from arithmetic, is accepted; a long or double
+                // index is rejected even when it holds a whole value.
+                if (indexObj is Number n && n.Value % 1 == 0)
+                    indexObj = n.ToInt32();
+
                 if (indexObj is int index)
                 {
                     return arr.GetValue(index);

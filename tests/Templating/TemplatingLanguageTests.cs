@@ -28,6 +28,7 @@ namespace Transporter.Tests
             ["user"]  = new User(),
             ["dict"]  = new Dictionary<string, object> { ["key"] = "v" },
             ["items"] = new[] { "x", "y", "z" },
+            ["ids"]   = new[] { 10, 20, 30 },
             ["empty"] = new string[0],
             ["posts"] = new List<Post> { new Post { Title = "one" }, new Post { Title = "two" } },
         };
@@ -58,7 +59,7 @@ namespace Transporter.Tests
         // member, method and index access
         [InlineData("{user.name}|{user.NAME}|{user.missing}|{missing.x}", "Ann|Ann||")]
         [InlineData("{user.greet('Bo')}", "Hi Bo, I am Ann")]
-        [InlineData("{user.tags[1]}{items[2]}{dict.key}{dict['key']}{user.tags[n - 4]}", "bzvvb")]
+        [InlineData("{user.tags[1]}{items[2]}{dict.key}{dict['key']}{user.tags[n - 4]}{ids[n - 4]}", "bzvvb20")]
         // arithmetic, comparison, logic and ??
         [InlineData("{1 + 2 * 3} {(1 + 2) * 3} {7 / 2} {7 % 4} {n - 1}", "7 9 3.5 3 4")]
         [InlineData("{0.1 + 0.2} {2.50 * 2}", "0.3 5")]
@@ -136,8 +137,8 @@ namespace Transporter.Tests
         [InlineData("truncate('abcdef', 3)", "abc&#x2026;")]
         [InlineData("split('a,b', ',')[1]", "b")]
         [InlineData("count(items)", "3")]
-        [InlineData("join(take(items, 2), '')", "xy")]
-        [InlineData("join(skip(items, 1), '-')", "y-z")]
+        [InlineData("join(take(ids, 2), ',')", "10,20")]
+        [InlineData("join(skip(range(1, 5), 3), ',')", "4,5")]
         [InlineData("join(range(1, 3), ',')", "1,2,3")]
         [InlineData("html('<i>x</i>')", "<i>x</i>")]
         [InlineData("iif(n > 3, 'a', 'b')", "a")]

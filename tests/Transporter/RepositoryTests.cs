@@ -51,6 +51,16 @@ namespace Transporter.Tests
         }
 
         [Fact]
+        public void HeadFallsBackToTheFirstBranchWhenNoneMatchesGit()
+        {
+            var repository = TestCloud.NewRepository(Path.Combine(dir, "a"), 1, "main");
+            repository.Initialize();
+
+            Assert.Equal("master", repository.Native.Head.FriendlyName);
+            Assert.Equal("main", repository.Head.Name);
+        }
+
+        [Fact]
         public void StageCommitAndChanges()
         {
             var repository = Initialized("a", "a.txt", "b.txt");

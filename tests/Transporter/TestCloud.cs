@@ -61,8 +61,10 @@ namespace Transporter.Tests
         /// <summary>
         /// A repository at {dir}/repo, added through a RepositoryManager as the program does.
         /// </summary>
-        public static Repository NewRepository(string dir, long id)
+        public static Repository NewRepository(string dir, long id, params string[] branches)
         {
+            if (branches.Length == 0) branches = new[] { "master", "main" };
+
             var disk = new PhysicalFileSystem();
             Directory.CreateDirectory(dir);
             var manager = new RepositoryManager(new SubFileSystem(disk, disk.ConvertPathFromInternal(dir)), dir);
@@ -72,7 +74,7 @@ namespace Transporter.Tests
                 Id = id,
                 Name = "repo" + id,
                 Path = "repo",
-                Branches = new IBranch[] { new BranchDetails { Name = "master" }, new BranchDetails { Name = "main" } }
+                Branches = Array.ConvertAll(branches, name => (IBranch)new BranchDetails { Name = name })
             });
 
             return manager.Find(id);
