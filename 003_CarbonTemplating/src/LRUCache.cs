@@ -63,10 +63,10 @@ namespace Carbon.Templating
                 // Remove from list and dictionary
                 lock (_sync)
                 {
-                    // Delink runs before the dictionary removal so tail still names the evicted
-                    // node when its key is read.
-                    Delink(tail);
-                    nodes.TryRemove(tail.Key, out _);
+                    // Delink moves tail to the previous node, so the evicted node is kept first.
+                    var evicted = tail;
+                    Delink(evicted);
+                    nodes.TryRemove(evicted.Key, out _);
                 }
             }
             

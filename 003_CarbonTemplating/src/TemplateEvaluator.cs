@@ -519,6 +519,7 @@ namespace Carbon.Templating
                 var list  = collection as IList;
 
                 IEnumerator enumerator = collection.GetEnumerator();
+                using var disposable = enumerator as IDisposable;
                 int index = 0;
 
                 while (enumerator.MoveNext())

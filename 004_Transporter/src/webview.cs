@@ -191,7 +191,7 @@ namespace Transporter
         }
         catch(Exception ex)
         {
-          var msg = ex.Message;
+          writer.Write(ex.Message);
         }
       }
       Execute("renderPartial", new JsonString(sb.ToString()));
@@ -200,12 +200,15 @@ namespace Transporter
     public void SendMessage(JsonObject message)
     {
       Console.WriteLine("sending message");
-      if(!isReady)
+      lock(queue)
       {
-        Console.WriteLine("not ready -- adding to queue");
-        // add to queue
-        queue.Enqueue(message);
-        return;
+        if(!isReady)
+        {
+          Console.WriteLine("not ready -- adding to queue");
+          // add to queue
+          queue.Enqueue(message);
+          return;
+        }
       }
       InvokeOnMainThread(() => {
         ProcessSendMessage(message);
@@ -233,11 +236,11 @@ namespace Transporter
       }
     }
 
-    public void Execute(string methodName, JsonNode message)
+    public async void Execute(string methodName, JsonNode message)
     {
       try
       {
-        EvaluateJavaScriptAsync(methodName + "(" + message.ToString(false) + ");");
+        await EvaluateJavaScriptAsync(methodName + "(" + message.ToString(false) + ");");
       }
       catch(Exception)
       {
@@ -257,8 +260,11 @@ namespace Transporter
             if(method.ToString() == "changeStatus")
             {
               Console.WriteLine("processing queued messages");
-              isReady = true;
-              ProcessQueue();
+              lock(queue)
+              {
+                isReady = true;
+                ProcessQueue();
+              }
               return;
             }
             if(messageJson.TryGetValue("arguments", out var arguments))
@@ -373,8 +379,15 @@ namespace Transporter
     {
       var l = new JsonNodeList();
       for (nuint i = 0; i < instance.Count; i++)
-        if (instance.GetItem<NSObject> (i) is NSString)
-          l.Add(new JsonString(((NSString)instance.GetItem<NSObject> (i)).ToString()));
+      {
+        var item = instance.GetItem<NSObject> (i);
+        if (item is NSDictionary dict)
+          l.Add(dict.ToJson());
+        else if (item is NSArray ary)
+          l.Add(ary.ToJson());
+        else
+          l.Add(new JsonString(item.ToString()));
+      }
 
       return l;
     }

@@ -99,7 +99,7 @@ namespace Carbon.Templating
 					{
 						System.Console.WriteLine("error getting template:" + x.Message);
 
-						continue;
+						throw;
 					}
 				}
 			}

@@ -31,7 +31,8 @@ namespace Transporter.Tests
             using var run = new ProgramRun();
             run.WaitForPage("<h1>Sign in</h1>");
 
-            run.Call("signIn", ("email", "queue@example.test"));
+            run.Send("{\"method\":\"signIn\",\"arguments\":{\"email\":\"queue@example.test\",\"tags\":[1,{\"a\":\"b\"}]}}");
+            run.WaitFor("processing signIn({\"email\":\"queue@example.test\",\"tags\":[\"1\",{\"a\":\"b\"}]})");
             run.WaitFor("not ready -- adding to queue");
             Assert.False(run.Printed("bridge.receive"));
             Assert.Matches(@"code is \d{6}", File.ReadAllText(Path.Combine(TestCloud.Data, "mail", "queue@example.test.txt")));

@@ -54,6 +54,21 @@ namespace Transporter.Tests
         }
 
         [Fact]
+        public void TheCacheEvictsTheLeastRecentlyUsedKey()
+        {
+            var cache = new LRUCache<string, int>(2);
+            cache.TryAdd("a", 1);
+            cache.TryAdd("b", 2);
+            cache.TryGetValue("a", out _);
+
+            cache.TryAdd("c", 3);
+
+            Assert.True(cache.TryGetValue("a", out _));
+            Assert.False(cache.TryGetValue("b", out _));
+            Assert.True(cache.TryGetValue("c", out _));
+        }
+
+        [Fact]
         public void MaterializerFindsAbsoluteAndRelativeNames()
         {
             var materializer = new TemplateMaterializer(Files("/views/home.tpl", "home", "/views/part.tpl", "part"));

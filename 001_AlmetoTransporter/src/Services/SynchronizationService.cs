@@ -144,8 +144,8 @@ namespace Almeto.Transporter.Services
                 // remote count comparisons.
                 var remoteEntry = remoteFiles.FirstOrDefault(r => r.Key == localEntry.Key);
 
-                // A null remoteEntry, meaning the file is not on the remote side, would fail
-                // inside AreSame rather than count as a difference.
+                // A file not on the remote side gives a default entry without a hash, which
+                // AreSame counts as a difference.
                 if (!AreSame(remoteEntry, localEntry))
                 {
                     var path = new UPath("/" + localEntry.Key);
