@@ -186,7 +186,7 @@ namespace Almeto.Transporter
                 IncludeIgnored = false
             });
 
-            var invaliPaths = new List<string>();
+            var invalidPaths = new List<string>();
             var validPaths = new List<string>();
 
             foreach (var path in paths)
@@ -196,7 +196,7 @@ namespace Almeto.Transporter
 
                 if (e == null)
                 {
-                    invaliPaths.Add(path);
+                    invalidPaths.Add(path);
                 }
                 else
                 {
@@ -220,7 +220,7 @@ namespace Almeto.Transporter
                 objects.Add(obj);
             }
 
-            return new StageChangesResult(objects, invaliPaths);
+            return new StageChangesResult(objects, invalidPaths);
         }
 
         private LibGit2Sharp.RepositoryStatus _status;
@@ -301,9 +301,7 @@ namespace Almeto.Transporter
         {
             get
             {
-                IBranch[] a= info.Branches;
-
-                return a;
+                return info.Branches;
             }
         }
 

@@ -138,7 +138,7 @@ namespace Almeto.Transporter
         /// out.
         /// </summary>
         [IgnoreDataMember]
-        public bool IsChanged => !IsUnaltered && !IsIngored && !IsNonexistent && !IsUnreadable && Status != RepositoryObjectStatus.Unknown;
+        public bool IsChanged => !IsUnaltered && !IsIgnored && !IsNonexistent && !IsUnreadable && Status != RepositoryObjectStatus.Unknown;
 
         [IgnoreDataMember]
         public bool IsUnaltered => Status == RepositoryObjectStatus.Unaltered;
@@ -150,7 +150,7 @@ namespace Almeto.Transporter
         public bool IsModified => Status == RepositoryObjectStatus.Modified;
 
         [IgnoreDataMember]
-        public bool IsIngored => Status == RepositoryObjectStatus.Ingored;
+        public bool IsIgnored => Status == RepositoryObjectStatus.Ignored;
 
         [IgnoreDataMember]
         public bool IsUnreadable => Status == RepositoryObjectStatus.Unreadable;

@@ -4,11 +4,7 @@ namespace Almeto.Transporter
     {
         Unknown,
         Nonexistent,
-        /// <summary>
-        /// The misspelled name is the one the processor checks, so renaming it means updating those
-        /// uses.
-        /// </summary>
-        Ingored,
+        Ignored,
         Unaltered,
         New,
         Modified,

@@ -6,6 +6,6 @@ namespace Almeto.Transporter
         Changed = 2,
 
         Syncing,
-        Commiting
+        Committing
     }
 }

@@ -73,7 +73,7 @@ namespace Almeto.Transporter.Services
                 log.Error("Could not refresh " + logPath + " - " + ex.Message);
             }
 
-            if (entry.Status == RepositoryObjectStatus.Ingored)
+            if (entry.Status == RepositoryObjectStatus.Ignored)
             {
                 entry.SyncStatus = SyncStatus.Skipped;
 

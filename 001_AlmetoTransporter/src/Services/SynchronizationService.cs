@@ -14,7 +14,6 @@ using Zio;
 namespace Almeto.Transporter.Services
 {
     using Carbon.Data;
-    using Carbon.Storage;
 
     using Zio.FileSystems;
 

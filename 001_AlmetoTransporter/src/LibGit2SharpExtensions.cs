@@ -2,7 +2,7 @@ using LibGit2Sharp;
 
 namespace Almeto.Transporter
 {
-    public static class Lib2SharpExtensions
+    public static class LibGit2SharpExtensions
     {
         /// <summary>
         /// Maps LibGit2Sharp file states onto the repository status; renames and type changes both
@@ -27,7 +27,7 @@ namespace Almeto.Transporter
                 FileStatus.TypeChangeInWorkdir => RepositoryObjectStatus.Modified,
                 FileStatus.RenamedInWorkdir => RepositoryObjectStatus.Modified,
                 FileStatus.Unreadable => RepositoryObjectStatus.Unreadable,
-                FileStatus.Ignored => RepositoryObjectStatus.Ingored,
+                FileStatus.Ignored => RepositoryObjectStatus.Ignored,
                 FileStatus.Conflicted => RepositoryObjectStatus.Conflicted,
                 _ => RepositoryObjectStatus.Unknown,
             };
