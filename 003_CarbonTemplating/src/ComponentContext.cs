@@ -18,7 +18,6 @@ namespace Carbon.Templating
             Element = element;
             Arguments = arguments;
 
-            Element   = element;
             // Only the evaluator is required, because every forwarding property reads through it.
             Evaluator = evaluator ?? throw new ArgumentNullException(nameof(evaluator));
         }

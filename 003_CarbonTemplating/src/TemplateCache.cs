@@ -4,7 +4,7 @@ namespace Carbon.Templating
 {
     public sealed class TemplateCache: ITemplateCache
     {
-        private static readonly LRUCache<string, Template> instance = new LRUCache<string, Template>();
+        private static readonly LRUCache<string, Template> cache = new LRUCache<string, Template>();
 
         public Template GetOrAdd(FileInfo file)
         {
@@ -12,13 +12,13 @@ namespace Carbon.Templating
             // the stale one ages out by LRU eviction.
             string key = file.FullName + "/" + file.LastWriteTimeUtc.Ticks;
 
-            if (!instance.TryGetValue(key, out var template))
+            if (!cache.TryGetValue(key, out var template))
             {
                 // Two threads missing together may both parse; the second TryAdd fails and that
                 // thread returns its own copy.
                 template = Template.Parse(File.ReadAllText(file.FullName));
 
-                instance.TryAdd(key, template);
+                cache.TryAdd(key, template);
             }
 
             return template;

@@ -172,7 +172,7 @@ namespace Carbon.Templating
 
             var enumerator = (value as IEnumerable ?? throw new CallException("join", "args[0] must be a IEnumerable")).GetEnumerator();
 
-            var builder = Caching.StringBuilderCache.Aquire();
+            var builder = Caching.StringBuilderCache.Acquire();
 
             int counter = 0;
 

@@ -154,11 +154,11 @@ namespace Carbon.Templating
             // Only names starting with an uppercase letter, or names with a namespace, are looked
             // up as components; lowercase names always render as plain HTML tags. An empty name
             // would throw here.
-            bool isCsharpComponent = char.IsUpper(element.Name[0]) || element.Namespace != null;
+            bool isComponent = char.IsUpper(element.Name[0]) || element.Namespace != null;
 
             // A registered C# component takes priority over a template of the same name under
             // "/components/".
-            if (isCsharpComponent
+            if (isComponent
                 && context.Components.TryGetValue(element.Name, out var component))
             {
                 var args = new ArgumentList(EvalNamedArguments(element.Arguments));
@@ -169,7 +169,7 @@ namespace Carbon.Templating
                 return;
             }
 
-            if (isCsharpComponent && context.Materializer != null
+            if (isComponent && context.Materializer != null
                                   && context.Materializer.TryGet("/components/" + element.Name, out Template tpl))
             {
                 var args = new ArgumentList(EvalNamedArguments(element.Arguments));
@@ -638,13 +638,13 @@ namespace Carbon.Templating
                         }
 
                         // case 3: static dict accessor call
-                        if (exp is IEnumerable enumr)
+                        if (exp is IEnumerable)
                         {
-                            var accessor1 = DictionaryAccessor.Get(instanceType);
+                            var dictionaryAccessor = DictionaryAccessor.Get(instanceType);
 
-                            if (accessor1.IsDefined)
+                            if (dictionaryAccessor.IsDefined)
                             {
-                                var (ok, result) = accessor1.Invoke(exp, x.MemberName);
+                                var (ok, result) = dictionaryAccessor.Invoke(exp, x.MemberName);
 
                                 if (ok) 
                                     return result;
@@ -678,10 +678,10 @@ namespace Carbon.Templating
                     case InterpolatedStringExpression x:
                         // The builder must be released through ExtractAndRelease; an exception
                         // thrown mid-loop skips that release.
-                        var stringBuilder = StringBuilderCache.Aquire();
+                        var stringBuilder = StringBuilderCache.Acquire();
 
-                        foreach (var exp1 in x.Expressions)
-                            stringBuilder.Append(EvaluateExpression(exp1));
+                        foreach (var part in x.Expressions)
+                            stringBuilder.Append(EvaluateExpression(part));
 
                         return StringBuilderCache.ExtractAndRelease(stringBuilder);
 

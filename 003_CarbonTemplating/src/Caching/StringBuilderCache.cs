@@ -9,7 +9,7 @@ namespace Carbon.Templating.Caching
     {
         [System.ThreadStatic] private static StringBuilder cachedInstance;
 
-        public static StringBuilder Aquire()
+        public static StringBuilder Acquire()
         {
             StringBuilder sb = cachedInstance;
 
@@ -20,7 +20,7 @@ namespace Carbon.Templating.Caching
 
             sb.Length = 0;
 
-            // The slot is cleared while the builder is lent out, so a nested Aquire on the same
+            // The slot is cleared while the builder is lent out, so a nested Acquire on the same
             // thread gets a fresh builder.
             cachedInstance = null;
 
@@ -33,7 +33,7 @@ namespace Carbon.Templating.Caching
         }
 
         /// <summary>
-        /// The builder is only cached back; it is cleared on the next Aquire.
+        /// The builder is only cached back; it is cleared on the next Acquire.
         /// </summary>
         public static string ExtractAndRelease(StringBuilder sb)
         {

@@ -365,11 +365,11 @@ namespace Carbon.Templating.Parsing
                         return CreateToken(TokenKind.EndOfFile, EOF);
 
                     case '{':
-                        char subC = reader.Peek();
+                        char next = reader.Peek();
 
                         // A '{' followed by whitespace stays literal text, so "{ x }" inside a
                         // string is not interpolated.
-                        if (char.IsWhiteSpace(subC))
+                        if (char.IsWhiteSpace(next))
                         {
                             reader.Consume();
                             continue;
@@ -377,7 +377,7 @@ namespace Carbon.Templating.Parsing
 
                         // "{{" is kept as two literal characters in the text; no unescaping
                         // happens here.
-                        if (subC == '{')
+                        if (next == '{')
                         {
                             reader.Skip(2);
                             continue;
@@ -513,11 +513,11 @@ namespace Carbon.Templating.Parsing
 
                             if (reader.MarkedPosition == reader.Position)
                             {
-                                char subC = reader.Peek();
+                                char next = reader.Peek();
 
                                 // Only '<' followed by '/' or a letter opens an element; text such
                                 // as "a < b" stays literal.
-                                if (subC == '/' || char.IsLetter(subC))
+                                if (next == '/' || char.IsLetter(next))
                                 {
                                     EnterMode(LexicalMode.Element);
                                     return CreateToken(TokenKind.TagNameOpenToken, reader.Consume());
