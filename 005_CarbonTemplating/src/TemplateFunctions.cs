@@ -12,9 +12,7 @@ namespace Carbon.Templating
 			{
 				// Only the first argument is read; a non-string value becomes null and then fails
 				// in AssetManager.Get.
-				var value = args[0].Value;
-
-				var name = value as string;
+				var name = args[0].Value as string;
 
 				return manager.Get(name).Tag;
 			}
@@ -29,9 +27,7 @@ namespace Carbon.Templating
 		{
 			if (context.Scope["assets"] is AssetManager manager)
 			{
-				var value = args[0].Value;
-
-				var name = value as string;
+				var name = args[0].Value as string;
 
 				return manager.Get(name).Tag;
 			}
@@ -44,9 +40,7 @@ namespace Carbon.Templating
 		{
 			if (context.Scope["assets"] is AssetManager manager)
 			{
-				var value = args[0].Value;
-
-				var name = value as string;
+				var name = args[0].Value as string;
 
 				return manager.Get(name).Url;
 			}
