@@ -353,7 +353,7 @@ namespace Transporter
   {
     public static JsonObject ToJson(this NSDictionary instance)
     {
-      var d = new JsonObject();
+      var json = new JsonObject();
       foreach(var kvp in instance)
       {
           JsonNode value;
@@ -370,26 +370,26 @@ namespace Transporter
             System.Console.WriteLine(kvp.Key + "/" + kvp.Value.GetType().Name);
             value = new JsonString(kvp.Value.ToString());
           }
-          d[kvp.Key.ToString()] = value;
+          json[kvp.Key.ToString()] = value;
       }
-      return d;
+      return json;
     }
 
     public static JsonArray ToJson(this NSArray instance)
     {
-      var l = new JsonNodeList();
+      var list = new JsonNodeList();
       for (nuint i = 0; i < instance.Count; i++)
       {
         var item = instance.GetItem<NSObject> (i);
         if (item is NSDictionary dict)
-          l.Add(dict.ToJson());
+          list.Add(dict.ToJson());
         else if (item is NSArray ary)
-          l.Add(ary.ToJson());
+          list.Add(ary.ToJson());
         else
-          l.Add(new JsonString(item.ToString()));
+          list.Add(new JsonString(item.ToString()));
       }
 
-      return l;
+      return list;
     }
   }
 }
